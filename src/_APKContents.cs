@@ -1,0 +1,27 @@
+using System.IO;
+using System.Text;
+
+namespace APKExtractor
+{
+    class _APKContents
+    {
+
+        private string fileName;
+        private MemoryStream contents;
+
+        public _APKContents(byte[] nameBuffer, byte[] contentsBuffer, bool lastFile)
+        {
+            fileName = System.Text.Encoding.Unicode.GetString(nameBuffer);
+            int rowLength = contentsBuffer.Length;
+            contents = new MemoryStream(contentsBuffer, 0, rowLength);
+        }
+        public string FileName
+        {
+            get { return fileName; }
+        }
+        public MemoryStream Contents
+        {
+            get { return contents; }
+        }
+   }
+}

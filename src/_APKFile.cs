@@ -47,6 +47,7 @@ namespace APKExtractor
 
         public _APKFile(string fileName)
         {
+            corruptFile = false;
             FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
             GZipStream gZipStream = new GZipStream(fileStream, CompressionMode.Decompress);
             _APKReader fileReader = new _APKReader(gZipStream);
@@ -145,6 +146,9 @@ namespace APKExtractor
             int ctr = 0;
             int dupesCtr = 0;
             string pathCombine = "";
+            existName.Clear();
+            existIndex.Clear();
+            list2.Clear();
             try
             {
                 foreach (_APKContents apkFileContents in fileContents)

@@ -109,16 +109,16 @@ namespace APKExtractor
                         _APKReader.bytes.AddRange(buffer);
                 }
 
-                 for (int x = 0; x < (contentslength/2); x++)
+                 for (int x = 0; x < contentslength; x += (int)length)
                 { 
-                    length = Read(buffer, 0, 2);
+                    length = Read(buffer, 0, Math.Min(2, contentslength - x));
                     if (length <= 0)
                     {
                         _APKFile.corruptFile = true;
                         yield break;
                     }
                     else
-                        _APKReader.bytes.AddRange(buffer);
+                        _APKReader.bytes.AddRange(buffer.Take((int)length));
                 }
                 yield return _APKReader.bytes.ToArray();
                 _APKReader.bytes.Clear();

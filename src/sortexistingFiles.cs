@@ -1,0 +1,8 @@
+namespace APKExtractor
+{
+    class sortexistingFiles
+    {
+        public string existName;
+        public int existIndex;
+    }
+}

@@ -52,6 +52,7 @@ namespace APKExtractor
             GZipStream gZipStream = new GZipStream(fileStream, CompressionMode.Decompress);
             _APKReader fileReader = new _APKReader(gZipStream);
             List<byte[]> bufferList = new List<byte[]>();
+            using (fileReader)
             foreach (byte[] buffer in fileReader.ReadFields())
             {
                 bufferList.Add(buffer);
@@ -79,39 +80,41 @@ namespace APKExtractor
             string testString = "";
             bool isLegal = true;
             FileStream fileStream = File.Create(fileName);
-            ZipOutputStream zipStream = new ZipOutputStream(fileStream);
-            zipStream.SetLevel(9);
-            foreach (_APKContents apkFileContents in fileContents)
+            using (ZipOutputStream zipStream = new ZipOutputStream(fileStream))
             {
-                string name = apkFileContents.FileName;
-                if (IsLegalFileName(name))
+                zipStream.SetLevel(9);
+                foreach (_APKContents apkFileContents in fileContents)
                 {
-                    name = ZipEntry.CleanName(name);
-                    ZipEntry entry = new ZipEntry(name);
-                    entry.Size = apkFileContents.Contents.Length;
-                    zipStream.PutNextEntry(entry);
-                    zipStream.Write(apkFileContents.Contents.ToArray(), 0, (int)apkFileContents.Contents.Length);
+                    string name = apkFileContents.FileName;
+                    if (IsLegalFileName(name))
+                    {
+                        name = ZipEntry.CleanName(name);
+                        ZipEntry entry = new ZipEntry(name);
+                        entry.Size = apkFileContents.Contents.Length;
+                        zipStream.PutNextEntry(entry);
+                        zipStream.Write(apkFileContents.Contents.ToArray(), 0, (int)apkFileContents.Contents.Length);
+                    }
+                    else
+                    {
+                        isLegal = false;
+                        testString = name;
+                        zipStream.Close();
+                        if (File.Exists(fileName))
+                            File.Delete(fileName);
+                        break;
+                    }
+                }
+                if (isLegal)
+                {
+                    zipStream.Finish();
+                    zipStream.Close();
+                    return true;
                 }
                 else
                 {
-                    isLegal = false;
-                    testString = name;
-                    zipStream.Close();
-                    if (File.Exists(fileName))
-                        File.Delete(fileName);
-                    break;
+                    Program.exception = "File name contains illegal characters.";
+                    return false;
                 }
-            }
-            if (isLegal)
-            {
-                zipStream.Finish();
-                zipStream.Close();
-                return true;
-            }
-            else
-            {
-                Program.exception = "File name contains illegal characters.";
-                return false;
             }
         }
 
@@ -185,11 +188,11 @@ namespace APKExtractor
                 foreach (var item in list2)
                 {
                     sortexistingFiles item2 = item;
-                    if (item2.existName.Substring(item2.existName.Length - 4) == ".con")
+                    if (item2.existName.EndsWith(".con"))
                     {
                         item2.existName = item2.existName.Replace(".con", ".xon");
                     }
-                    item2.existName = item2.existName.Substring(item2.existName.Length - 3) + item2.existName;
+                    item2.existName = item2.existName.Substring(Math.Max(0, item2.existName.Length - 3)).PadLeft(3) + item2.existName;
                 }
                 list2.Sort(delegate(sortexistingFiles x, sortexistingFiles y)
                 {

@@ -20,12 +20,12 @@ namespace APKExtractor
             long length;
             string getStr;
             string hexValue;
-            int mi = 0;
+            int fileCount = 0;
 
 
-            int _2byte = 2;
-            int _readLength = 0;
-            while (_readLength < 8)
+            int fieldStep = 2;
+            int fieldIndex = 0;
+            while (fieldIndex < 8)
             {
                 getStr = null;
                 length = Read(headerBuffer, 0, 4);
@@ -34,14 +34,14 @@ namespace APKExtractor
                     hexValue = headerBuffer[j].ToString("X").PadLeft(2, '0');
                     getStr = string.Concat(hexValue, getStr);
                 }
-                int get10value = Convert.ToInt32(getStr, 16);
+                int fieldValue = Convert.ToInt32(getStr, 16);
                 _APKReader.bytes.AddRange(headerBuffer);
                 yield return _APKReader.bytes.ToArray();
                 _APKReader.bytes.Clear();
-                if (_readLength < 6)
+                if (fieldIndex < 6)
                 {
                     getStr = null;
-                    for (int x = 0; x < get10value; x++)
+                    for (int x = 0; x < fieldValue; x++)
                     {
                         length = Read(buffer, 0, 2);
                         if (buffer[0] == 0 && buffer[1] == 0)
@@ -54,25 +54,25 @@ namespace APKExtractor
                 }
                 else
                 {
-                    _2byte = 1;
-                    if (_readLength == 7)
+                    fieldStep = 1;
+                    if (fieldIndex == 7)
                     {
-                        mi = get10value;
-                        _APKFile.filesToBeCreated = get10value;
+                        fileCount = fieldValue;
+                        _APKFile.filesToBeCreated = fieldValue;
                     }
-                    if (_readLength == 6)
+                    if (fieldIndex == 6)
                     {
-                        _APKFile.tdbSer = Convert.ToString(get10value);
+                        _APKFile.tdbSer = Convert.ToString(fieldValue);
                     }
                 }
-                _readLength += _2byte;
+                fieldIndex += fieldStep;
             }
 
 
             int filenamelength = 0;
             int contentslength = 0;
 
-            for (int filecounter = 0; filecounter < mi; filecounter++)
+            for (int filecounter = 0; filecounter < fileCount; filecounter++)
             {
                 for (int j = 0; j < 2; j++)
                 {
@@ -85,15 +85,15 @@ namespace APKExtractor
                         hexValue = headerBuffer[i].ToString("X").PadLeft(2, '0');
                         getStr = string.Concat(hexValue, getStr);
                     }
-                    int get10value = Convert.ToInt32(getStr, 16);
+                    int fieldValue = Convert.ToInt32(getStr, 16);
                     _APKReader.bytes.AddRange(headerBuffer);
                     yield return _APKReader.bytes.ToArray();
                     _APKReader.bytes.Clear();
 
                     if (j == 0)
-                        contentslength = get10value;
+                        contentslength = fieldValue;
                     else
-                        filenamelength = get10value;
+                        filenamelength = fieldValue;
 
                   }
 

@@ -17,7 +17,7 @@ namespace APKExtractor
         {
             byte[] buffer = new byte[2];
             byte[] headerBuffer = new byte[4];
-            long length;
+            int length;
             string getStr;
             string hexValue;
             int fileCount = 0;
@@ -28,7 +28,7 @@ namespace APKExtractor
             while (fieldIndex < 8)
             {
                 getStr = null;
-                length = Read(headerBuffer, 0, 4);
+                length = Read(headerBuffer, 0, headerBuffer.Length);
                 for (int j = 0; j < headerBuffer.Length; j++)
                 {
                     hexValue = headerBuffer[j].ToString("X").PadLeft(2, '0');
@@ -43,7 +43,7 @@ namespace APKExtractor
                     getStr = null;
                     for (int x = 0; x < fieldValue; x++)
                     {
-                        length = Read(buffer, 0, 2);
+                        length = Read(buffer, 0, buffer.Length);
                         if (buffer[0] == 0 && buffer[1] == 0)
                         {
                             yield return _APKReader.bytes.ToArray();
@@ -78,7 +78,7 @@ namespace APKExtractor
                 {
                     getStr = null;
                     // read FileName and FileData 
-                    length = Read(headerBuffer, 0, 4);
+                    length = Read(headerBuffer, 0, headerBuffer.Length);
 
                     for (int i = 0; i < headerBuffer.Length; i++)
                     {
@@ -99,7 +99,7 @@ namespace APKExtractor
 
                 for (int x = 0; x < filenamelength; x++)
                 {
-                    length = Read(buffer, 0, 2);
+                    length = Read(buffer, 0, buffer.Length);
                     if (buffer[0] == 0 && buffer[1] == 0)
                     {
                         yield return _APKReader.bytes.ToArray();
@@ -109,16 +109,16 @@ namespace APKExtractor
                         _APKReader.bytes.AddRange(buffer);
                 }
 
-                 for (int x = 0; x < contentslength; x += (int)length)
+                 for (int x = 0; x < contentslength; x += length)
                 { 
-                    length = Read(buffer, 0, Math.Min(2, contentslength - x));
+                    length = Read(buffer, 0, Math.Min(buffer.Length, contentslength - x));
                     if (length <= 0)
                     {
                         _APKFile.corruptFile = true;
                         yield break;
                     }
                     else
-                        _APKReader.bytes.AddRange(buffer.Take((int)length));
+                        _APKReader.bytes.AddRange(buffer.Take(length));
                 }
                 yield return _APKReader.bytes.ToArray();
                 _APKReader.bytes.Clear();

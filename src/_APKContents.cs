@@ -12,8 +12,7 @@ namespace APKExtractor
         public _APKContents(byte[] nameBuffer, byte[] contentsBuffer, bool lastFile)
         {
             fileName = System.Text.Encoding.Unicode.GetString(nameBuffer);
-            int rowLength = contentsBuffer.Length;
-            contents = new MemoryStream(contentsBuffer, 0, rowLength);
+            contents = new MemoryStream(contentsBuffer, 0, contentsBuffer.Length);
         }
         public string FileName
         {

@@ -77,7 +77,6 @@ namespace APKExtractor
         public static bool corruptFile = false;
         public bool ExportToZipFile(string fileName)
         {
-            string testString = "";
             bool isLegal = true;
             FileStream fileStream = File.Create(fileName);
             using (ZipOutputStream zipStream = new ZipOutputStream(fileStream))
@@ -97,7 +96,6 @@ namespace APKExtractor
                     else
                     {
                         isLegal = false;
-                        testString = name;
                         zipStream.Close();
                         if (File.Exists(fileName))
                             File.Delete(fileName);
@@ -154,10 +152,8 @@ namespace APKExtractor
             list2.Clear();
             try
             {
-                foreach (_APKContents apkFileContents in fileContents)
+                foreach (_APKContents file in fileContents)
                 {
-                    _APKContents file = apkFileContents;
-                    int j = fileContents.Count;
                     pathCombine = Path.Combine(directory, file.FileName);
                     if (!IsInsideDirectory(directory, pathCombine))
                     {
@@ -187,12 +183,11 @@ namespace APKExtractor
             {
                 foreach (var item in list2)
                 {
-                    sortexistingFiles item2 = item;
-                    if (item2.existName.EndsWith(".con"))
+                    if (item.existName.EndsWith(".con"))
                     {
-                        item2.existName = item2.existName.Replace(".con", ".xon");
+                        item.existName = item.existName.Replace(".con", ".xon");
                     }
-                    item2.existName = item2.existName.Substring(Math.Max(0, item2.existName.Length - 3)).PadLeft(3) + item2.existName;
+                    item.existName = item.existName.Substring(Math.Max(0, item.existName.Length - 3)).PadLeft(3) + item.existName;
                 }
                 list2.Sort(delegate(sortexistingFiles x, sortexistingFiles y)
                 {
@@ -201,12 +196,11 @@ namespace APKExtractor
 
                 foreach (var item in list2)
                 {
-                    sortexistingFiles item2 = item;
-                    if (item2.existName.Substring(item2.existName.Length - 4) == ".xon")
+                    if (item.existName.Substring(item.existName.Length - 4) == ".xon")
                     {
-                        item2.existName = item2.existName.Replace(".xon", ".con");
+                        item.existName = item.existName.Replace(".xon", ".con");
                     }
-                    item2.existName = item2.existName.Substring(3, item2.existName.Length - 3);
+                    item.existName = item.existName.Substring(3, item.existName.Length - 3);
                 }
                 foreach (var item in list2)
                 {
@@ -226,9 +220,8 @@ namespace APKExtractor
             int ctr2 = 0, numberOfFilesOverWritten = 0, numberOfFilesSkipped = 0, numberOfFilesTransferred = 0;
             try
             {
-                foreach (_APKContents apkFileContents in fileContents)
+                foreach (_APKContents file in fileContents)
                 {
-                    _APKContents file = apkFileContents;
                     pathCombine = Path.Combine(directory, file.FileName);
                     if (exportTo[ctr2] == "W" || exportTo[ctr2] == "O")
                     {

@@ -43,7 +43,7 @@ namespace APKExtractor
         public static List<string> existName = new List<string>();
         public static List<Int32> existIndex = new List<Int32>();
         public static string fileStats = "";
-        List<sortexistingFiles> list2 = new List<sortexistingFiles>();
+        List<sortexistingFiles> existingFiles = new List<sortexistingFiles>();
 
         public _APKFile(string fileName)
         {
@@ -149,7 +149,7 @@ namespace APKExtractor
             string pathCombine = "";
             existName.Clear();
             existIndex.Clear();
-            list2.Clear();
+            existingFiles.Clear();
             try
             {
                 foreach (_APKContents file in fileContents)
@@ -165,7 +165,7 @@ namespace APKExtractor
                     if (File.Exists(pathCombine))
                     {
                         exportTo.Add("X");
-                        list2.Add(new sortexistingFiles { existName = fileNames[ctr], existIndex = ctr });
+                        existingFiles.Add(new sortexistingFiles { existName = fileNames[ctr], existIndex = ctr });
                         dupesCtr++;
                     }
                     else
@@ -181,7 +181,7 @@ namespace APKExtractor
             }
             if (dupesCtr > 0)
             {
-                foreach (var item in list2)
+                foreach (var item in existingFiles)
                 {
                     if (item.existName.EndsWith(".con"))
                     {
@@ -189,12 +189,12 @@ namespace APKExtractor
                     }
                     item.existName = item.existName.Substring(Math.Max(0, item.existName.Length - 3)).PadLeft(3) + item.existName;
                 }
-                list2.Sort(delegate(sortexistingFiles x, sortexistingFiles y)
+                existingFiles.Sort(delegate(sortexistingFiles x, sortexistingFiles y)
                 {
                     return x.existName.CompareTo(y.existName);
                 });
 
-                foreach (var item in list2)
+                foreach (var item in existingFiles)
                 {
                     if (item.existName.Substring(item.existName.Length - 4) == ".xon")
                     {
@@ -202,7 +202,7 @@ namespace APKExtractor
                     }
                     item.existName = item.existName.Substring(3, item.existName.Length - 3);
                 }
-                foreach (var item in list2)
+                foreach (var item in existingFiles)
                 {
                     existName.Add(item.existName);
                     existIndex.Add(item.existIndex);
@@ -242,12 +242,12 @@ namespace APKExtractor
                         numberOfFilesSkipped++;
                     ctr2++;
                 }
-                string outportCounter = "\n\nNumber of files to be output : " + ctr;
+                string outputCounter = "\n\nNumber of files to be output : " + ctr;
                 string filesWrittenCounter = "\nNumber of new files written  : " + numberOfFilesTransferred;
                 string overwriteCounter = "\nNumber of files overwritten  : " + numberOfFilesOverWritten;
                 string filesSkippedCounter = "\nNumber of files skipped         : " + numberOfFilesSkipped;
                 string totalfilesCounter = "\nActual number of files output : " + (numberOfFilesTransferred  + numberOfFilesOverWritten);
-                fileStats = outportCounter + filesWrittenCounter + overwriteCounter+ filesSkippedCounter + totalfilesCounter;
+                fileStats = outputCounter + filesWrittenCounter + overwriteCounter+ filesSkippedCounter + totalfilesCounter;
                  return true;
             }
             catch (Exception e)
